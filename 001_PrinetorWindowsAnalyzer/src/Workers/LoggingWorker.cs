@@ -1,0 +1,13 @@
+namespace Prinetor.Windows.Analyzer.Workers
+{
+    /// <summary>
+    /// Has no members, so creating it does nothing.
+    /// </summary>
+    class LoggingWorker
+    {
+        public LoggingWorker()
+        {
+
+        }
+    }
+}
