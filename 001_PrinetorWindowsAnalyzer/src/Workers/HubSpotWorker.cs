@@ -15,7 +15,7 @@ namespace Prinetor.Windows.Analyzer.Workers
     class HubSpotWorker : BaseWorker{
 
 
-        private const string Host = "https://forms.hubspot.com/";
+        private static readonly string Host = Environment.GetEnvironmentVariable("HUBSPOT_FORMS_URL") ?? "https://forms.hubspot.com/";
 
         private const string ContactFormUrl = "uploads/form/v2/{0}/{1}";
 

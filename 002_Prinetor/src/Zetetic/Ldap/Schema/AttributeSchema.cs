@@ -42,6 +42,16 @@ namespace Zetetic.Ldap.Schema
     }
 
     /// <summary>
+    /// An attribute of the directory schema, with the language type its values take.
+    /// </summary>
+    public class AttributeSchema
+    {
+        public string DisplayName { get; set; }
+
+        public AttrLangType LangType { get; set; }
+    }
+
+    /// <summary>
     /// An interface for a class that exposes LDAP directory schema information.
     /// </summary>
     public interface ISchemaInfo

@@ -22,7 +22,7 @@ namespace Prinetor.Windows.Shared.Queue
         public QueueConnection(string connectionString)
         {
             factory = CreateStandardConnectionFactory();
-            factory.Uri = connectionString;
+            factory.Uri = new Uri(connectionString);
             _connection = factory.CreateConnection();
 
             _connection.ConnectionShutdown += ConnectionShutdown;
@@ -32,7 +32,7 @@ namespace Prinetor.Windows.Shared.Queue
 
         public void ChangeConnectionDetails(string connectionString)
         {
-            factory.Uri = connectionString;
+            factory.Uri = new Uri(connectionString);
         }
 
         private ConnectionFactory CreateStandardConnectionFactory()

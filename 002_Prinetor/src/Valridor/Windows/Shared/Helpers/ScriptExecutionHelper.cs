@@ -1,7 +1,7 @@
 namespace Valridor.Windows.Shared.Helpers
 {
     // Prinetor
-    using Prinetor.Windows.Shared.Log;
+    using static Prinetor.Windows.Shared.Log;
 
     // .NET Framework
     using System;

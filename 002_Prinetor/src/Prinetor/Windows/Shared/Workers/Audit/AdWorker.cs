@@ -1,7 +1,6 @@
 using Valridor.Windows.Shared.Helpers;
 using Prinetor.Windows.Shared.Helpers;
 using Prinetor.Windows.Shared.Models;
-using Prinetor.Windows.Shared.Properties;
 using Prinetor.Windows.Shared.Workers.Prinetor.Models;
 using Newtonsoft.Json.Schema;
 using System;
@@ -402,6 +401,9 @@ namespace Prinetor.Windows.Shared.Workers.Audit
                     Log.Logger.Debug($"Get LdapConnection with current user credentials. {server}");
                     _connection = new LdapConnection(ldapDirIdentifier);
                 }
+
+                // Active Directory speaks LDAP version 3; the paging and search controls need it.
+                _connection.SessionOptions.ProtocolVersion = 3;
 
                 return _connection;
             }

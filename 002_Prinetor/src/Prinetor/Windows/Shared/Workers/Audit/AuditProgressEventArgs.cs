@@ -1,3 +1,5 @@
+using System;
+
 namespace Prinetor.Windows.Shared.Workers.Audit
 {
   /// <summary>
@@ -5,6 +7,16 @@ namespace Prinetor.Windows.Shared.Workers.Audit
   /// one binds.
   /// </summary>
   public delegate void MessageReceivedEventHandler(object sender, AuditProgressEventArgs e);
+
+  public class AuditProgressEventArgs : EventArgs
+  {
+    public AuditProgressEventArgs(AuditProgressEventType eventType)
+    {
+      EventType = eventType;
+    }
+
+    public AuditProgressEventType EventType { get; }
+  }
 
   public enum AuditProgressEventType
   {

@@ -18,14 +18,15 @@ using System.Net;
 
 namespace Prinetor.Windows.Shared.Workers.Prinetor
 {
+    using Audit = global::Prinetor.Windows.Shared.Workers.Prinetor.Models.Audit;
     /// <summary>
     /// The worker for the cloud service. It holds the settings worker that stores the token and
     /// public key, plus one session id for all requests this instance sends.
     /// </summary>
     public class PrinetorWorker
     {
-        public const string BaseUrl = "https://api.service.example";
-        public const string PublicKeyUrl = "https://files.service.example/files/certs/public-prod.xml";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("PRINETOR_API_URL") ?? "https://api.service.example";
+        public static readonly string PublicKeyUrl = Environment.GetEnvironmentVariable("PRINETOR_PUBLIC_KEY_URL") ?? "https://files.service.example/files/certs/public-prod.xml";
         public const string ExternalAuditType = "external";
         public const string ExternalIncrementalAuditType = "externalIncremental";
 

@@ -5,6 +5,7 @@ namespace Prinetor.Windows.Shared.Workers.Settings
   public interface ISettings
   {
     ServiceToken ServiceToken { get; set; }
+    string UserEmailAddress { get; set; }
     string LdapQuery { get; set; }
     string AdServer { get; set; }
     string BaseDn { get; set; }

@@ -1,0 +1,15 @@
+using System;
+
+namespace Prinetor.Windows.Shared.Queue
+{
+    public class QueueException : Exception
+    {
+        public QueueException(string message) : base(message)
+        {
+        }
+
+        public QueueException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
