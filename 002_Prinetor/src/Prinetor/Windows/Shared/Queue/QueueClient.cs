@@ -72,7 +72,7 @@ namespace Prinetor.Windows.Shared.Queue
         public void ConnectToQueue(string queueName)
         {
             //check subscriptions
-            if (string.IsNullOrEmpty(queueName) || _consumerList.ContainsKey(queueName))
+            if (string.IsNullOrEmpty(queueName) || _consumerList.ContainsValue(queueName))
             {
                 throw new ArgumentException("QueueName must be set & only connected to once", "queueName");
             }
@@ -96,8 +96,10 @@ namespace Prinetor.Windows.Shared.Queue
 
                 if (queueName != NotificationQueueName)
                 {
-                    var consumerTag = _channel.BasicConsume(queueName, true, consumer);
+                    // record the tag before consuming: Registered is raised before BasicConsume returns
+                    var consumerTag = Guid.NewGuid().ToString("N");
                     _consumerList[consumerTag] = queueName;
+                    _channel.BasicConsume(queueName, true, consumerTag, consumer);
                 }
                 
             }
