@@ -470,7 +470,7 @@ namespace Prinetor.Windows.Shared.Queue
             if (delayDeliveryUntil != null)
             {
                 var delayTime = ((DateTime) delayDeliveryUntil) - DateTime.UtcNow;
-                properties.Headers.Add("x-delay", delayTime.TotalSeconds);
+                properties.Headers.Add("x-delay", (long) delayTime.TotalMilliseconds); // the plugin reads milliseconds
             }
 
             // if exchange is null, message will be routed to the queue 
