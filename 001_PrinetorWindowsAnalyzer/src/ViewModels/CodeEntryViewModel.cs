@@ -3,7 +3,6 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
 using Prinetor.Windows.Analyzer.Events;
-using Prinetor.Windows.Analyzer.Framework.X;
 using Prinetor.Windows.Analyzer.Helpers;
 using Prinetor.Windows.Analyzer.Workers;
 using Prinetor.Windows.Shared.Helpers;
