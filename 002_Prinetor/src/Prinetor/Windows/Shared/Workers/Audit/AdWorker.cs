@@ -781,7 +781,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         public List<OU> FindOUs(string baseDN)
         {
             string[] properties = { "objectGuid", "name", "distinguishedName" };
-            var filter = $"((objectCategory=organizationalUnit))";
+            var filter = $"(objectCategory=organizationalUnit)";
 
             try
             {
