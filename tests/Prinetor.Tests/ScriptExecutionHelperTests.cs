@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using Valridor.Windows.Shared.Helpers;
+using Xunit;
+
+namespace Prinetor.Tests
+{
+    /// <summary>
+    /// Runs real PowerShell scripts through "powershell" on the PATH.
+    /// </summary>
+    public class ScriptExecutionHelperTests
+    {
+        private static string Script(string dir, int exitCode)
+        {
+            var path = Path.Combine(dir, $"update{exitCode}.ps1");
+            File.WriteAllText(path, $"$args | Set-Content -Path (Join-Path $PSScriptRoot 'args.txt')\nexit {exitCode}\n");
+            return path;
+        }
+
+        [Fact]
+        public void The_script_gets_the_property_user_and_value_and_its_exit_code_is_mapped()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var user = Guid.NewGuid();
+
+            var result = ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 0), "title", user, true, "Head of \"Sales\" \\ EU\\");
+
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.Success, result);
+            Assert.Equal(new[] { "title", user.ToString(), "Head of \"Sales\" \\ EU\\" }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
+        }
+
+        [Fact]
+        public void Exit_codes_map_to_their_meaning_and_a_photo_gets_no_value()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var user = Guid.NewGuid();
+
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 1), "title", user, true, "x"));
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorProceed, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 2), "title", user, true, "x"));
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.SuccessStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 3), "thumbnailPhoto", user, true, "AAEC"));
+            Assert.Equal(new[] { "thumbnailPhoto", user.ToString() }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
+
+            // A failure before the script starts, here a missing property, is an ErrorStop.
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 0), null, user, true, "x"));
+        }
+    }
+}
