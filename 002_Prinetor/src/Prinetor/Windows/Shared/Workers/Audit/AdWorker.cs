@@ -297,8 +297,8 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         {
             const string templateName = "#ADDITIONAL-FILTERS#";
 
-            // Build additional filters
-            string additionalFilters = isIncremental ? $"(uSNChanged>={bookmark.HighestCommittedUsn})" : string.Empty;
+            // Build additional filters: entries changed after the bookmark's USN, not at it
+            string additionalFilters = isIncremental ? $"(uSNChanged>={long.Parse(bookmark.HighestCommittedUsn) + 1})" : string.Empty;
 
             // The caller's filter must contain the placeholder. If it does not, the USN condition
             // is silently dropped and an incremental run audits everything the filter matches. In
@@ -458,7 +458,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
             {
                 var rootResSingleEntry = GetBaseAttributes();
 
-                // The USN is kept as a string and inserted into the filter unchanged.
+                // The USN is kept as a string; an incremental filter asks for the USNs above it.
                 var highestCommittedUsn = (string)rootResSingleEntry.Attributes["highestCommittedUSN"][0];
 
                 Log.Logger.Debug($"Found highest committed USN: {highestCommittedUsn}");
