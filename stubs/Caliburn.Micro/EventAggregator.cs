@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
 
 namespace Caliburn.Micro
 {
@@ -18,9 +17,7 @@ namespace Caliburn.Micro
 
     public interface IEventAggregator
     {
-        bool HandlerExistsFor(Type messageType);
         void Subscribe(object subscriber);
-        void Unsubscribe(object subscriber);
         /// <param name="marshal">Runs the delivery, e.g. on the UI thread.</param>
         void Publish(object message, Action<Action> marshal);
     }
@@ -33,11 +30,6 @@ namespace Caliburn.Micro
     {
         readonly List<Handler> handlers = new List<Handler>();
 
-        public virtual bool HandlerExistsFor(Type messageType)
-        {
-            lock (handlers) return handlers.Any(h => h.Handles(messageType) && !h.IsDead);
-        }
-
         public virtual void Subscribe(object subscriber)
         {
             if (subscriber == null) throw new ArgumentNullException(nameof(subscriber));
@@ -46,12 +38,6 @@ namespace Caliburn.Micro
                 if (handlers.Any(h => h.Matches(subscriber))) return;
                 handlers.Add(new Handler(subscriber));
             }
-        }
-
-        public virtual void Unsubscribe(object subscriber)
-        {
-            if (subscriber == null) throw new ArgumentNullException(nameof(subscriber));
-            lock (handlers) handlers.RemoveAll(h => h.Matches(subscriber));
         }
 
         public virtual void Publish(object message, Action<Action> marshal)
@@ -82,11 +68,7 @@ namespace Caliburn.Micro
                         supported[i.GetGenericArguments()[0]] = i.GetMethod("Handle");
             }
 
-            public bool IsDead => reference.Target == null;
-
             public bool Matches(object instance) => ReferenceEquals(reference.Target, instance);
-
-            public bool Handles(Type messageType) => supported.Keys.Any(t => t.IsAssignableFrom(messageType));
 
             /// <summary>Returns false when the subscriber has been collected.</summary>
             public bool Handle(Type messageType, object message)
@@ -103,18 +85,8 @@ namespace Caliburn.Micro
 
     public static class EventAggregatorExtensions
     {
-        public static void PublishOnCurrentThread(this IEventAggregator eventAggregator, object message) =>
-            eventAggregator.Publish(message, action => action());
-
         /// <summary>Delivers synchronously on the application's UI thread (inline when there is no WPF Application).</summary>
         public static void PublishOnUIThread(this IEventAggregator eventAggregator, object message) =>
             eventAggregator.Publish(message, Execute.OnUIThread);
-
-        /// <summary>Queues delivery on the UI thread (inline when there is no WPF Application).</summary>
-        public static void BeginPublishOnUIThread(this IEventAggregator eventAggregator, object message) =>
-            eventAggregator.Publish(message, Execute.BeginOnUIThread);
-
-        public static void PublishOnBackgroundThread(this IEventAggregator eventAggregator, object message) =>
-            eventAggregator.Publish(message, action => Task.Factory.StartNew(action));
     }
 }

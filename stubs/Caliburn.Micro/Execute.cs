@@ -21,14 +21,6 @@ namespace Caliburn.Micro
             else UIDispatcher.Invoke(dispatcher, action);
         }
 
-        /// <summary>Queues the action on the UI thread; inline when there is no Application.</summary>
-        public static void BeginOnUIThread(this Action action)
-        {
-            var dispatcher = CurrentDispatcher();
-            if (dispatcher == null) action();
-            else UIDispatcher.BeginInvoke(dispatcher, action);
-        }
-
         /// <summary>The Application's Dispatcher (as object), or null when there is none or WPF cannot load.</summary>
         static object CurrentDispatcher()
         {
@@ -55,8 +47,5 @@ namespace Caliburn.Micro
             if (d.CheckAccess()) action();
             else d.Invoke(action);
         }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void BeginInvoke(object dispatcher, Action action) => ((Dispatcher)dispatcher).BeginInvoke(action);
     }
 }

@@ -14,8 +14,6 @@ namespace Caliburn.Micro
         public static Action<object> BuildUp = instance => throw new InvalidOperationException("IoC is not initialized.");
 
         public static T Get<T>(string key = null) => (T)GetInstance(typeof(T), key);
-
-        public static IEnumerable<T> GetAll<T>() => GetAllInstances(typeof(T)).Cast<T>();
     }
 
     /// <summary>
@@ -76,12 +74,8 @@ namespace Caliburn.Micro
             return this;
         }
 
-        public bool HasHandler(Type service, string key) => GetEntry(service, key) != null;
-
         /// <summary>The registered instance, or null when nothing is registered for it.</summary>
         public object GetInstance(Type service, string key) => GetEntry(service, key)?.Handler(this);
-
-        public T GetInstance<T>(string key = null) => (T)GetInstance(typeof(T), key);
 
         public IEnumerable<object> GetAllInstances(Type service)
         {

@@ -33,16 +33,6 @@ namespace Caliburn.Micro
             NotifyOfPropertyChange(member.Member.Name);
         }
 
-        /// <summary>Sets the field and notifies when the value changed; returns whether it changed.</summary>
-        public virtual bool Set<T>(ref T oldValue, T newValue, [CallerMemberName] string propertyName = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(oldValue, newValue))
-                return false;
-            oldValue = newValue;
-            NotifyOfPropertyChange(propertyName);
-            return true;
-        }
-
         protected void OnPropertyChanged(PropertyChangedEventArgs e) => PropertyChanged?.Invoke(this, e);
     }
 }

@@ -10,7 +10,6 @@ namespace Caliburn.Micro
 {
     public interface IWindowManager
     {
-        bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null);
         void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null);
     }
 
@@ -22,13 +21,10 @@ namespace Caliburn.Micro
     /// </summary>
     public class WindowManager : IWindowManager
     {
-        public virtual bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null) =>
-            CreateWindow(rootModel, true, context, settings).ShowDialog();
-
         public virtual void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null) =>
-            CreateWindow(rootModel, false, context, settings).Show();
+            CreateWindow(rootModel, context, settings).Show();
 
-        protected virtual Window CreateWindow(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)
+        protected virtual Window CreateWindow(object rootModel, object context, IDictionary<string, object> settings)
         {
             var view = ViewLocator.LocateForModel(rootModel, null, context);
             var window = view as Window;
@@ -41,8 +37,6 @@ namespace Caliburn.Micro
                 window.WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
                 if (owner != null) window.Owner = owner;
             }
-            else if (isDialog && InferOwnerOf(window) is Window dialogOwner)
-                window.Owner = dialogOwner;
 
             ViewModelBinder.Bind(rootModel, window, context);
 

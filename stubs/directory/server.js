@@ -24,9 +24,8 @@
  *    the password is checked against the entry's "password" in the data file
  *    (never returned). Anonymous bind is accepted; searches work anonymously,
  *    writes need an authenticated bind. A disabled account cannot bind.
- *  - search: and, or, not, =, >=, <=, ~=, presence, substrings, extensible
- *    match with the bit rules 1.2.840.113556.1.4.803 (AND) / .804 (OR) and
- *    .1941 (in chain); binary values (objectGUID=\0a\1b...) compared as bytes;
+ *  - search: and, or, not, =, >=, presence, substrings, extensible match
+ *    with the bit rule 1.2.840.113556.1.4.803 (AND); binary values (objectGUID=\0a\1b...) compared as bytes;
  *    attribute names without case (values come back with the data's casing);
  *    objectCategory by short name ((objectCategory=person) matches
  *    CN=Person,CN=Schema,...); integers compared as numbers; scopes base, one
@@ -36,14 +35,12 @@
  *    is min(client's size, --max-page-size) so paging really happens. The
  *    DomainScope (1.2.840.113556.1.4.1339) and SearchOptions (.1340) controls
  *    are accepted; no control is rejected, critical or not.
- *  - modify add / replace / delete / increment (delete without values removes
+ *  - modify add / replace / delete (delete without values removes
  *    the attribute), one USN per modify: the entry's uSNChanged and the
  *    rootDSE's highestCommittedUSN both take the new value. DN-valued
  *    attributes (manager, ...) must name an existing entry and are stored as
  *    that entry's DN; integer attributes must be integers; binary attributes
  *    (objectGUID, thumbnailPhoto, ...) are stored and returned as raw bytes.
- *  - add, delete and compare work on the in-memory tree; modifyDN is refused.
- *  - WhoAmI extended operation (1.3.6.1.4.1.4203.1.11.3).
  *
  * Data file (data.json): { domain: {netbiosName, dnsName}, rootDSE: {...},
  * entries: [{dn, password?, attributes: {name: value | [values]}}] } where a
@@ -386,13 +383,6 @@ function addEntryToTree (e) {
   }
 }
 
-function removeEntryFromTree (ndn) {
-  dir.entries.delete(ndn)
-  const p = parentNdn(ndn)
-  const list = dir.children.get(p)
-  if (list) dir.children.set(p, list.filter((c) => c !== ndn))
-}
-
 function nextUsn () { return ++dir.highestUsn }
 
 function stamp (e, usn) {
@@ -489,8 +479,7 @@ function evalFilter (f, e) {
       if (key === 'objectclass') return true
       return e.get(key).length > 0
     }
-    case 'EqualityFilter':
-    case 'ApproximateFilter': {
+    case 'EqualityFilter': {
       const key = attrKey(f.attribute)
       const bytes = f.rawBytes || Buffer.from(String(f.value ?? ''), 'utf8')
       if (key === 'objectcategory') {
@@ -502,10 +491,6 @@ function evalFilter (f, e) {
     case 'GreaterThanEqualsFilter': {
       const key = attrKey(f.attribute)
       return e.get(key).some((v) => compareValues(key, v, String(f.value)) >= 0)
-    }
-    case 'LessThanEqualsFilter': {
-      const key = attrKey(f.attribute)
-      return e.get(key).some((v) => compareValues(key, v, String(f.value)) <= 0)
     }
     case 'SubstringFilter': {
       const key = attrKey(f.attribute)
@@ -533,52 +518,24 @@ function evalFilter (f, e) {
 }
 
 const RULE_BIT_AND = '1.2.840.113556.1.4.803'
-const RULE_BIT_OR = '1.2.840.113556.1.4.804'
-const RULE_IN_CHAIN = '1.2.840.113556.1.4.1941'
 
 function evalExtensible (f, e) {
   const rule = f.matchingRule
   const key = attrKey(f.matchType || f.attribute || '')
   const asserted = String(f.value ?? '')
-  if (rule === RULE_BIT_AND || rule === RULE_BIT_OR) {
+  if (rule === RULE_BIT_AND) {
     if (!isInt(asserted)) return false
     const mask = BigInt.asUintN(64, BigInt(asserted.trim()))
     return e.get(key).some((v) => {
       const s = valueToString(v)
       if (!isInt(s)) return false
       const n = BigInt.asUintN(64, BigInt(s.trim()))
-      return rule === RULE_BIT_AND ? (n & mask) === mask : (n & mask) !== 0n
+      return (n & mask) === mask
     })
-  }
-  if (rule === RULE_IN_CHAIN) {
-    const target = tryNormDn(asserted)
-    if (target === null || !key) return false
-    const seen = new Set()
-    let frontier = [e]
-    while (frontier.length) {
-      const next = []
-      for (const cur of frontier) {
-        for (const v of cur.get(key)) {
-          const n = tryNormDn(valueToString(v))
-          if (n === null || seen.has(n)) continue
-          if (n === target) return true
-          seen.add(n)
-          const ref = dir.entries.get(n)
-          if (ref) next.push(ref)
-        }
-      }
-      frontier = next
-    }
-    return false
   }
   if (rule) return false // unknown matching rule: Undefined
   const bytes = Buffer.from(asserted, 'utf8')
   if (key && e.get(key).some((v) => valuesEqual(key, v, bytes))) return true
-  if (f.dnAttributes) {
-    try {
-      return splitDn(e.dn).some((r) => (!key || r.type.toLowerCase() === key) && r.value.toLowerCase() === asserted.toLowerCase())
-    } catch { return false }
-  }
   return false
 }
 
@@ -840,14 +797,6 @@ function modifyCore (conn, raw) {
         e.set(name, vals)
         break
       }
-      case 3: { // increment
-        if (ch.values.length !== 1 || !isInt(ch.values[0].toString('utf8'))) throw new LdapError(RC.protocolError, `increment of ${name} needs one integer value`)
-        if (current.length === 0) throw new LdapError(RC.noSuchAttribute, `increment of ${name}, which is not set`)
-        if (!current.every((v) => isInt(valueToString(v)))) throw new LdapError(RC.constraintViolation, `${name} is not an integer attribute`)
-        const by = BigInt(ch.values[0].toString('utf8').trim())
-        e.set(name, current.map((v) => (BigInt(valueToString(v).trim()) + by).toString()))
-        break
-      }
       default:
         throw new LdapError(RC.protocolError, `unknown modify operation ${ch.op}`)
     }
@@ -855,135 +804,24 @@ function modifyCore (conn, raw) {
   const usn = nextUsn()
   stamp(e, usn)
   dir.entries.set(e.ndn, e)
-  vlog(`modify ${dn}: ${changes.map((c) => ['add', 'delete', 'replace', 'increment'][c.op] + ' ' + c.type).join(', ')} -> uSNChanged ${usn}`)
-}
-
-function addHandler (req, res, next) {
-  try {
-    requireBound(req.connection)
-    const r = readRequest(req.__raw)
-    const dn = r.body.readString()
-    const attrs = readAttributeList(r.body)
-    const e = new Entry(dn)
-    if (e.ndn === '') throw new LdapError(RC.unwillingToPerform, 'cannot add the rootDSE')
-    if (dir.entries.has(e.ndn)) throw new LdapError(RC.entryAlreadyExists, `00002071: UpdErr: DSID-031B0D87, problem 6005 (ENTRY_EXISTS), data 0 (${dn})`)
-    const parent = parentNdn(e.ndn)
-    if (!dir.entries.has(parent)) throw new LdapError(RC.noSuchObject, `0000208D: NameErr: DSID-0310028D, problem 2001 (NO_OBJECT), data 0, best match of: '${matchedDnFor(dn)}'`, matchedDnFor(dn))
-    for (const a of attrs) {
-      const key = attrKey(a.type)
-      if (key === 'unicodepwd' || key === 'userpassword') {
-        let pw = Buffer.from(a.values[0] || Buffer.alloc(0))
-        if (key === 'unicodepwd') pw = pw.toString('utf16le').replace(/^"|"$/g, '')
-        e.password = String(pw)
-        continue
-      }
-      if (['objectguid', 'usnchanged', 'usncreated', 'distinguishedname'].includes(key)) continue
-      const name = dir.schemaAttrs.get(key)?.name || a.type.split(';')[0]
-      const vals = convertValues(name, a.values)
-      checkSingle(key, name, vals)
-      e.set(name, vals)
-    }
-    const oc = e.get('objectClass').map((x) => String(x))
-    if (oc.length === 0) throw new LdapError(RC.objectClassViolation, `00002014: objectClass is required (${dn})`)
-    if (e.get('objectCategory').length === 0) {
-      const cat = dir.classCategory.get(oc[oc.length - 1].toLowerCase())
-      if (cat) e.set('objectCategory', [cat])
-    }
-    const usn = nextUsn()
-    e.set('objectGUID', [crypto.randomBytes(16)])
-    e.set('instanceType', ['4'])
-    e.set('whenCreated', [generalizedTime()])
-    e.set('uSNCreated', [String(usn)])
-    stamp(e, usn)
-    addEntryToTree(e)
-    vlog(`add ${dn} -> uSNChanged ${usn}`)
-    return end(res, next, RC.success)
-  } catch (err) {
-    vlog(`add: error ${err.code || ''} ${err.message}`)
-    return fail(res, next, err)
-  }
-}
-
-function deleteHandler (req, res, next) {
-  try {
-    requireBound(req.connection)
-    const r = readRequest(req.__raw, 0x4a)
-    const dn = r.dnOnly
-    const ndn = normDn(dn)
-    if (!dir.entries.has(ndn)) throw new LdapError(RC.noSuchObject, `0000208D: NameErr: DSID-0310028D, problem 2001 (NO_OBJECT), data 0, best match of: '${matchedDnFor(dn)}'`, matchedDnFor(dn))
-    if ((dir.children.get(ndn) || []).length > 0) throw new LdapError(RC.notAllowedOnNonLeaf, `0000208C: UpdErr: DSID-030F1C81, problem 6003 (CANT_ON_NON_LEAF), data 0 (${dn})`)
-    if (dir.namingContexts.has(ndn)) throw new LdapError(RC.unwillingToPerform, 'cannot delete a naming context head')
-    removeEntryFromTree(ndn)
-    const usn = nextUsn()
-    vlog(`delete ${dn} -> highestCommittedUSN ${usn}`)
-    return end(res, next, RC.success)
-  } catch (err) {
-    return fail(res, next, err)
-  }
-}
-
-function compareHandler (req, res, next) {
-  try {
-    const r = readRequest(req.__raw)
-    const dn = r.body.readString()
-    r.body.readSequence()
-    const type = r.body.readString()
-    const value = r.body.readString(0x04, true)
-    const e = dn.trim() === '' ? rootDseEntry() : dir.entries.get(normDn(dn))
-    if (!e) throw new LdapError(RC.noSuchObject, `0000208D: NameErr: DSID-0310028D, problem 2001 (NO_OBJECT), data 0, best match of: '${matchedDnFor(dn)}'`, matchedDnFor(dn))
-    const key = attrKey(type)
-    const vals = e.get(key)
-    if (vals.length === 0) throw new LdapError(RC.noSuchAttribute, `00002080: no attribute ${type} on ${dn}`)
-    const same = key === 'objectcategory'
-      ? vals.some((v) => objectCategoryMatches(valueToString(v), value.toString('utf8')))
-      : vals.some((v) => valuesEqual(key, v, value))
-    return end(res, next, same ? RC.compareTrue : RC.compareFalse)
-  } catch (err) {
-    return fail(res, next, err)
-  }
-}
-
-function modifyDnHandler (req, res, next) {
-  return end(res, next, RC.unwillingToPerform, 'modifyDN is not supported by this directory stand-in')
-}
-
-function whoAmIHandler (req, res, next) {
-  const who = req.connection.__who
-  res.responseValue = who ? `u:${dir.domain.netbiosName}\\${who.sam || who.dn}` : ''
-  res.end(RC.success)
-  return next()
+  vlog(`modify ${dn}: ${changes.map((c) => ['add', 'delete', 'replace'][c.op] + ' ' + c.type).join(', ')} -> uSNChanged ${usn}`)
 }
 
 // ---------------------------------------------------------------- raw BER reading
 
 /**
  * Positions a reader on the body of a request's protocolOp.
- * For primitive ops (delete) returns the string in dnOnly.
  */
-function readRequest (raw, primitiveTag) {
+function readRequest (raw) {
   if (!raw) return null
   const r = new BerReader(raw)
   r.readSequence()
   const messageId = r.readInt()
   const tag = r.peek()
-  if (primitiveTag !== undefined && tag === primitiveTag) {
-    return { messageId, tag, dnOnly: r.readString(primitiveTag) }
-  }
   r.readSequence()
   return { messageId, tag, body: r }
 }
 
-/** Reads a SEQUENCE OF SEQUENCE { type, SET OF value } into [{type, values: Buffer[]}]. */
-function readAttributeList (r) {
-  r.readSequence()
-  const end = r.offset + r.length
-  const out = []
-  while (r.offset < end) {
-    r.readSequence()
-    out.push(readPartialAttribute(r))
-  }
-  return out
-}
 function readPartialAttribute (r) {
   const type = r.readString()
   r.readSequence(0x31)
@@ -1178,7 +1016,7 @@ function answerParseError (conn, msg) {
   if (msg.protocolOp === 0x60) return handleBind(conn, msg) // e.g. SASL, which ldapjs cannot parse
   const op = RESPONSE_OP[msg.protocolOp]
   if (msg.protocolOp === 0x66) {
-    // ldapjs cannot parse some modify requests (e.g. increment); they are read from raw BER here.
+    // ldapjs cannot parse some modify requests; they are read from raw BER here.
     let status = RC.success
     let diagnosticMessage = ''
     let matchedDN = ''
@@ -1251,11 +1089,6 @@ server = ldap.createServer({
 
 server.search('', searchHandler)
 server.modify('', modifyHandler)
-server.add('', addHandler)
-server.del('', deleteHandler)
-server.compare('', compareHandler)
-server.modifyDN('', modifyDnHandler)
-server.exop('1.3.6.1.4.1.4203.1.11.3', whoAmIHandler)
 
 let listening = false
 server.on('error', (err) => {
