@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Valridor.Windows.Shared.Helpers;
 using Xunit;
@@ -6,14 +7,16 @@ using Xunit;
 namespace Prinetor.Tests
 {
     /// <summary>
-    /// Runs real PowerShell scripts through "powershell" on the PATH.
+    /// Runs real PowerShell scripts through "powershell" on the PATH. One test changes PATH, so the
+    /// class runs alone.
     /// </summary>
+    [Collection("path")]
     public class ScriptExecutionHelperTests
     {
-        private static string Script(string dir, int exitCode)
+        private static string Script(string dir, int exitCode, string before = "")
         {
             var path = Path.Combine(dir, $"update{exitCode}.ps1");
-            File.WriteAllText(path, $"$args | Set-Content -Path (Join-Path $PSScriptRoot 'args.txt')\nexit {exitCode}\n");
+            File.WriteAllText(path, $"{before}$args | Set-Content -Path (Join-Path $PSScriptRoot 'args.txt')\nexit {exitCode}\n");
             return path;
         }
 
@@ -39,9 +42,30 @@ namespace Prinetor.Tests
             Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorProceed, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 2), "title", user, true, "x"));
             Assert.Equal(ScriptExecutionHelper.ScriptExitCode.SuccessStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 3), "thumbnailPhoto", user, true, "AAEC"));
             Assert.Equal(new[] { "thumbnailPhoto", user.ToString() }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.Success, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 5), "title", user, true, "x"));
+        }
 
-            // A failure before the script starts, here a missing property, is an ErrorStop.
-            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 0), null, user, true, "x"));
+        [Fact]
+        public void Without_waiting_the_result_is_Success_at_once_and_a_script_that_cannot_start_is_an_ErrorStop()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var watch = Stopwatch.StartNew();
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.Success, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 1, "Start-Sleep 5\n"), "title", Guid.NewGuid()));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(4));
+
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir);
+            try
+            {
+                Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 0), "title", Guid.NewGuid(), true, "x"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
     }
+
+    [CollectionDefinition("path", DisableParallelization = true)]
+    public class PathCollection { }
 }

@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Prinetor.Windows.Shared.Workers.Prinetor;
+using Valridor.Windows.Shared.Helpers;
 using Xunit;
 
 namespace Prinetor.Tests.Service
@@ -21,6 +24,24 @@ namespace Prinetor.Tests.Service
             Assert.NotEqual(call.ClientRequestId, call.ResponseRequestId);
             Assert.Equal((503, "Maintenance", "Back at noon", call.ResponseRequestId),
                 (ex.HttpStatusCode, ex.PrinetorError.description, ex.PrinetorError.message, ex.RequestId));
+        }
+
+        [Fact]
+        public void The_error_report_gets_the_request_id_of_a_nested_api_error_and_the_signed_in_token()
+        {
+            var worker = SignedIn(out var settings);
+            State.RefuseNext("GET", "/orgs/current/settings", status: 500);
+            var ex = new InvalidOperationException("wrapped", Assert.ThrowsAny<PrinetorWorkerApiException>(() => worker.GetOrganizationSettings()));
+
+            Assert.Equal(State.Requests.Last().ResponseRequestId, ErrorReportingHelper.ExtractFirstRequestId(ex));
+            Assert.Equal(string.Empty, ErrorReportingHelper.ExtractFirstRequestId(new Exception("no api error")));
+
+            Dictionary<string, object> data = null;
+            ErrorReportingHelper.AddSettingsData(settings.Settings, ref data);
+            Assert.Equal(State.OrganizationGuid.ToString(), data["Org ID"]);
+            Assert.Equal(State.Scopes, (List<string>)data["Scopes"]);
+            Assert.Equal(State.Features, (List<string>)data["Features"]);
+            Assert.Equal("ann@corp.example.com", data["User"]);
         }
 
         [Fact]
