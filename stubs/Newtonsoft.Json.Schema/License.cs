@@ -12,8 +12,7 @@ namespace Newtonsoft.Json.Schema
         public static void RegisterLicense(string license)
         {
             throw new JSchemaException(
-                "The licence key is not valid: this stand-in for Newtonsoft.Json.Schema accepts no licence key. " +
-                "Remove the RegisterLicense call; validation needs no licence.");
+                "The licence key is not valid.");
         }
     }
 }

@@ -23,12 +23,13 @@ namespace Prinetor.Tests
         [Fact]
         public void The_script_gets_the_property_user_and_value_and_its_exit_code_is_mapped()
         {
-            var dir = Directory.CreateTempSubdirectory().FullName;
+            // A folder whose name holds a space: the script path stays one argument.
+            var dir = Directory.CreateTempSubdirectory().CreateSubdirectory("IT ops scripts").FullName;
             var user = Guid.NewGuid();
 
-            var result = ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 0), "title", user, true, "Head of \"Sales\" \\ EU\\");
+            var result = ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 2), "title", user, true, "Head of \"Sales\" \\ EU\\");
 
-            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.Success, result);
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorProceed, result);
             Assert.Equal(new[] { "title", user.ToString(), "Head of \"Sales\" \\ EU\\" }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
         }
 

@@ -51,10 +51,10 @@ namespace Prinetor.Windows.Tests
         }
 
         [Theory]
-        [InlineData("ann@gmail.com", false, "Please use your work email address.")]
+        [InlineData("Pat@GMAIL.com", false, "Please use your work email address.")]
         [InlineData("ann@corp", false, "Please enter a valid email address.")]
-        [InlineData("ann@corp.example.com", true, "")]
-        [InlineData("", true, null)]
+        [InlineData("ann@acme.com", true, "")]
+        [InlineData("", false, null)]
         public void CanSubmit_takes_only_a_valid_work_address(string address, bool canSubmit, string message)
         {
             _screen.EmailAddress = address;

@@ -95,14 +95,14 @@ namespace Prinetor.Windows.Analyzer.ViewModels
         {
             get
             {
-                // An empty or null address returns true before any check and leaves StatusMessage
+                // An empty or null address returns false before any check and leaves StatusMessage
                 // unchanged.
                 if (string.IsNullOrEmpty(EmailAddress))
                 {
-                    return true;
+                    return false;
                 }
 
-                if (_invalidDomains.Any(e => this.EmailAddress.Contains(e)))
+                if (_invalidDomains.Contains(this.EmailAddress.Split('@').Last(), StringComparer.OrdinalIgnoreCase))
                 {
                     StatusMessage = "Please use your work email address.";
                     return false;

@@ -43,6 +43,11 @@ namespace Prinetor.Tests.Queue
             Assert.Equal("Success", (string)body["state"]);
             Assert.Equal("Failure", (string)body["updates"][0]["state"]);
             Assert.Equal("m-1", (string)body["originMessageId"]);
+
+            _client.SendMessage(new ErrorMessage { Id = "e-1", Message = "bad request" }, correlationId + "-error", queue);
+            var error = _broker.Get(queue, correlationId + "-error");
+            Assert.Equal("Error", error.BasicProperties.Type);
+            Assert.Equal("bad request", (string)JObject.Parse(Encoding.UTF8.GetString(error.Body))["message"]);
         }
 
         [Fact]

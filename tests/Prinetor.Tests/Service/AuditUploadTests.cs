@@ -13,11 +13,12 @@ namespace Prinetor.Tests.Service
     public class AuditUploadTests : ServiceTest
     {
         private readonly PrinetorWorker _worker;
+        private readonly MemorySettingsWorker _settings;
         private readonly AudienceCollection _audiences;
 
         public AuditUploadTests(StandInFixture fixture) : base(fixture)
         {
-            _worker = SignedIn(out _);
+            _worker = SignedIn(out _settings);
             _audiences = _worker.GetOrganizationAudiences();
         }
 
@@ -106,6 +107,22 @@ namespace Prinetor.Tests.Service
             Assert.Equal(("externalIncremental", "RUNNING"), (held.Type, held.State));
             Assert.Single(held.Batches);
             Assert.Single(State.Requests, r => r.Method == "PATCH");
+        }
+
+        [Fact]
+        public void FinalizeAudit_renews_a_stored_token_that_needs_refreshing()
+        {
+            var audit = _worker.CreateAudit(_audiences, false);
+            State.AccessTokenLifetime = TimeSpan.Zero;
+            State.RefreshedAccessTokenLifetime = TimeSpan.FromHours(1);
+            SignedIn(out var expired);
+            _settings.Settings.ServiceToken.AccessToken = expired.Settings.ServiceToken.AccessToken;
+
+            _worker.FinalizeAudit(audit);
+
+            Assert.Equal("FINISHED", Assert.Single(State.Audits).State);
+            Assert.Equal(("refresh", 200), (State.TokenGrants.Last().Kind, State.TokenGrants.Last().Status));
+            Assert.Equal(("PATCH", 200), (State.Requests.Last().Method, State.Requests.Last().Status));
         }
     }
 }

@@ -50,9 +50,7 @@ namespace Valridor.Windows.Shared.Helpers
                 startInfo.FileName = "powershell";
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-                // Only the script path is left unquoted, so a path containing spaces splits into
-                // several arguments.
-                string args = $"-file {scriptPath} {QuoteArgument(property)} \"{user}\"";
+                string args = $"-file {QuoteArgument(scriptPath)} {QuoteArgument(property)} \"{user}\"";
                 // Photo properties never get a value argument, whatever propertyValue holds;
                 // ToLower throws on a null property, which the catch turns into ErrorStop.
                 if (propertyValue != null && property.ToLower() != "thumbnailphoto" && property.ToLower() != "jpegphoto")

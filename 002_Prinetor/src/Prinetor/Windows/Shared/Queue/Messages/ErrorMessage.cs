@@ -13,7 +13,7 @@ namespace Prinetor.Windows.Shared.Queue.Messages
         [JsonIgnore]
         public override MessageType MessageType
         {
-            get { return MessageType.GetPerson; }
+            get { return MessageType.Error; }
         }
     }
 }

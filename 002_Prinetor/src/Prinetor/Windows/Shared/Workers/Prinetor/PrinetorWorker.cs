@@ -500,6 +500,8 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
         {
             try
             {
+                EnsureValidAccessToken();
+
                 var request = new RestRequest
                 {
                     Resource = $"audits/{audit.id}",
@@ -539,6 +541,8 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
         {
             try
             {
+                EnsureValidAccessToken();
+
                 var request = new RestRequest
                 {
                     Resource = $"audits/{audit.id}",
