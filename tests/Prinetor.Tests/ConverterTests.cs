@@ -7,6 +7,10 @@ using Xunit;
 
 namespace Prinetor.Tests
 {
+    /// <summary>
+    /// One case changes the machine's time zone, so the class runs alone.
+    /// </summary>
+    [Collection("path")]
     public class ConverterTests
     {
         [Fact]
@@ -16,6 +20,25 @@ namespace Prinetor.Tests
             Assert.Contains("\"exp\":1893456010", json);
             Assert.Equal(new DateTime(2030, 1, 1, 0, 0, 10, DateTimeKind.Utc), JsonConvert.DeserializeObject<JwtPayload>(json).Expires);
             Assert.Null(JsonConvert.DeserializeObject<JwtPayload>("{\"exp\":null}").Expires);
+
+            // Fractional seconds read back as they were written.
+            var withMilliseconds = JsonConvert.SerializeObject(new JwtPayload { Expires = new DateTime(2030, 1, 1, 0, 0, 10, 500, DateTimeKind.Utc) });
+            Assert.Contains("\"exp\":1893456010.5", withMilliseconds);
+            Assert.Equal(new DateTime(2030, 1, 1, 0, 0, 10, 500, DateTimeKind.Utc), JsonConvert.DeserializeObject<JwtPayload>(withMilliseconds).Expires);
+
+            // A local time is written as the same instant in UTC, on a machine nine hours ahead.
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Contains("\"exp\":1893456010", JsonConvert.SerializeObject(new JwtPayload { Expires = new DateTime(2030, 1, 1, 9, 0, 10, DateTimeKind.Local) }));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Schema;
 using Prinetor.Tests.Support;
+using Prinetor.Windows.Shared.Models;
 using Prinetor.Windows.Shared.Workers.Audit;
 using Xunit;
 
@@ -44,6 +46,18 @@ namespace Prinetor.Tests
             Assert.All(annLoaded.Errors, e => Assert.Equal(ErrorType.Required, e.ErrorType));
             Assert.Equal(new[] { first.AudienceId, second.AudienceId }, annLoaded.Errors.Select(e => e.Audience.Single().AudienceId));
             Assert.Empty(loaded.Results[bob.ObjectGuidFormatted].Errors);
+        }
+
+        [Fact]
+        public void Results_added_for_one_user_from_several_threads_are_all_kept()
+        {
+            var ann = AuditFixtures.User(Guid.NewGuid(), "CN=Ann,DC=corp,DC=example,DC=com", ("givenname", "Ann"), ("sn", "Lee"), ("mail", "ann@corp.example.com"));
+            var result = AuditFixtures.Check(ann, AuditFixtures.Audience(Guid.NewGuid().ToString(), true));
+            var store = new FileSystemAuditStore(Path.GetTempPath(), "unused.json");
+
+            Parallel.For(0, 50000, _ => store.AddResult(new AuditResult(ann, Enumerable.Repeat(result.Errors.Single(), 20).ToList())));
+
+            Assert.Equal(50000 * 20, store.Results[ann.ObjectGuidFormatted].Errors.Count);
         }
 
         [Fact]

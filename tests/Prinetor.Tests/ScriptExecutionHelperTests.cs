@@ -8,7 +8,7 @@ namespace Prinetor.Tests
 {
     /// <summary>
     /// Runs real PowerShell scripts through "powershell" on the PATH. One test changes PATH, so the
-    /// class runs alone.
+    /// class runs alone, as the other classes of this collection do.
     /// </summary>
     [Collection("path")]
     public class ScriptExecutionHelperTests
@@ -43,7 +43,7 @@ namespace Prinetor.Tests
             Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorProceed, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 2), "title", user, true, "x"));
             Assert.Equal(ScriptExecutionHelper.ScriptExitCode.SuccessStop, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 3), "thumbnailPhoto", user, true, "AAEC"));
             Assert.Equal(new[] { "thumbnailPhoto", user.ToString() }, File.ReadAllLines(Path.Combine(dir, "args.txt")));
-            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.Success, ScriptExecutionHelper.RunShellCommandForUpdate(Script(dir, 5), "title", user, true, "x"));
+            Assert.Equal(ScriptExecutionHelper.ScriptExitCode.ErrorStop, ScriptExecutionHelper.RunShellCommandForUpdate(Path.Combine(dir, "missing.ps1"), "title", user, true, "x"));
         }
 
         [Fact]

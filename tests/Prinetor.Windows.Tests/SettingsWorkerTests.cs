@@ -61,6 +61,10 @@ namespace Prinetor.Windows.Tests
 
             Assert.Equal("", new SettingsWorker().Settings.UserEmailAddress);
             Assert.Equal("", (string)JObject.Parse(File.ReadAllText(SettingsFile()))["UserEmailAddress"]);
+
+            // An empty file, as an interrupted write leaves it, gives defaults too.
+            File.WriteAllText(SettingsFile(), "");
+            Assert.Contains("(mail=*)", new SettingsWorker().Settings.LdapQuery);
         }
 
         [Fact]

@@ -9,8 +9,11 @@ namespace Prinetor.Windows.Analyzer.Events
     {
         public ChangeErrorViewEvent(string message, Exception ex) : base(Views.Error)
         {
+            Message = message;
             Ex = ex;
         }
+
+        public string Message { get; set; }
 
         public Exception Ex { get; set; }
     }

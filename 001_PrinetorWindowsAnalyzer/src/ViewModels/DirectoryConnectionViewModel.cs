@@ -119,9 +119,12 @@ namespace Prinetor.Windows.Analyzer.ViewModels
             {
                 try
                 {
-                    var domainController = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain().FindDomainController();
-                    IsServerNotDetected = false;
-                    return domainController.Name;
+                    using (var domain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain())
+                    using (var domainController = domain.FindDomainController())
+                    {
+                        IsServerNotDetected = false;
+                        return domainController.Name;
+                    }
                 }
                 catch (Exception)
                 {
@@ -164,13 +167,15 @@ namespace Prinetor.Windows.Analyzer.ViewModels
         {
             try
             {
-                var currentDomain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
-
                 var serverList = new List<string>();
 
-                foreach (DomainController server in currentDomain.DomainControllers)
+                using (var currentDomain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain())
                 {
-                    serverList.Add(server.Name);
+                    foreach (DomainController server in currentDomain.DomainControllers)
+                    {
+                        serverList.Add(server.Name);
+                        server.Dispose();
+                    }
                 }
 
                 ADServers = serverList;

@@ -19,6 +19,8 @@ namespace Prinetor.Windows.Analyzer.ViewModels
         {
         }
 
+        public string Message { get; set; }
+
         public Exception Exception { get; set; }
 
         public string ErrorText

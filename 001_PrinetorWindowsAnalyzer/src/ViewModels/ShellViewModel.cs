@@ -97,6 +97,7 @@ namespace Prinetor.Windows.Analyzer.ViewModels
                 case ChangeViewEvent.Views.Error:
                     var errorView = IoC.Get<ErrorViewModel>();
                     var parametersError = message as ChangeErrorViewEvent;
+                    errorView.Message = parametersError.Message;
                     errorView.Exception = parametersError.Ex;
                     ActivateItem(errorView);
                     break;

@@ -163,9 +163,8 @@ namespace Prinetor.Windows.Analyzer.Workers
                 if (File.Exists(_settingsFile))
                 {
                     var json = File.ReadAllText(_settingsFile);
-                    // A file containing just "null" deserializes to null and is kept as such,
-                    // marked as loaded.
-                    _settings = JsonConvert.DeserializeObject<Settings>(json);
+                    // An empty file or one containing just "null" gives fresh defaults.
+                    _settings = JsonConvert.DeserializeObject<Settings>(json) ?? new Settings();
 
                     _loadedSettings = true;
 

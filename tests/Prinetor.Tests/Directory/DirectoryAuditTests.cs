@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Schema;
 using Prinetor.Tests.Support;
@@ -124,6 +125,18 @@ namespace Prinetor.Tests.Ldap
             probe.Stop();
 
             Assert.Throws<AuditWorkerConnectionException>(() => AdWorkerBehindLicence.Create(server).FullAudit(Audiences(), DefaultQuery, Store()));
+        }
+
+        [Fact]
+        public void A_directory_lost_in_the_middle_of_the_audit_is_an_AuditWorkerConnectionException()
+        {
+            var dir = new DirectoryStandIn();
+            var worker = dir.Worker();
+            var stopped = 0;
+            // The stand-in stops at the first audited user, before the next page is asked for.
+            worker.AuditProgress += (_, e) => { if (Interlocked.Exchange(ref stopped, 1) == 0) dir.Dispose(); };
+
+            Assert.Throws<AuditWorkerConnectionException>(() => worker.FullAudit(Audiences(), DefaultQuery, Store()));
         }
     }
 }

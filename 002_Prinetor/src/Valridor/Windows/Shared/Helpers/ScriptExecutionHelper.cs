@@ -90,9 +90,10 @@ namespace Valridor.Windows.Shared.Helpers
                                 return ScriptExitCode.ErrorProceed;
                             case 3:
                                 return ScriptExitCode.SuccessStop;
-                            // Any unlisted exit code, for example 5 or -1, counts as Success.
+                            // Any unlisted exit code, for example a script that is not found, is
+                            // an ErrorStop.
                             default:
-                                return ScriptExitCode.Success;
+                                return ScriptExitCode.ErrorStop;
                         }
                     }
                     return ScriptExitCode.Success;

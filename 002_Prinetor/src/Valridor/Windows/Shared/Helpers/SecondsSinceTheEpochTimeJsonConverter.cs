@@ -17,8 +17,7 @@ namespace Valridor.Windows.Shared.Helpers
         #region Private members
 
         /// <summary>
-        /// Unix epoch in UTC; subtracting it from a DateTime ignores Kind, so local times are
-        /// written without conversion.
+        /// Unix epoch in UTC; a value is turned to UTC before the epoch is subtracted.
         /// </summary>
         private static readonly DateTime _epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
@@ -36,7 +35,7 @@ namespace Valridor.Windows.Shared.Helpers
         {
             // Fractional seconds are kept, for example 1.5 seconds after the epoch writes 1.5; the
             // invariant culture keeps a dot as the separator.
-            writer.WriteRawValue((((DateTime)value) - _epoch).TotalSeconds.ToString(CultureInfo.InvariantCulture));
+            writer.WriteRawValue((((DateTime)value).ToUniversalTime() - _epoch).TotalSeconds.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -55,9 +54,8 @@ namespace Valridor.Windows.Shared.Helpers
                 return null;
             }
 
-            // The unbox needs the reader to have produced an Int64; a token read as a double, such
-            // as 1.5, throws InvalidCastException.
-            return _epoch.AddSeconds((long)reader.Value);
+            // Whole and fractional seconds are both read, so a written value reads back.
+            return _epoch.AddSeconds(Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture));
         }
 
         #endregion Public methods

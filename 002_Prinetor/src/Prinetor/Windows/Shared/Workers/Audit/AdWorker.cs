@@ -232,10 +232,11 @@ namespace Prinetor.Windows.Shared.Workers.Audit
                         auditResultStore.TotalRecords += totalRecords;
                         auditResultStore.RecordsAudited += recordsAudited;
                     }
-                    catch (DirectoryException ex)
+                    catch (DirectoryException ex) when (!(ex is LdapException))
                     {
                         Log.Logger.Warn($"Problem analyzing {scope.DistinguishedName}: {ex.Message}");
-                        // A failure in one scope is logged and the next scope is still searched.
+                        // A failed search in one scope is logged and the next scope is still searched;
+                        // a lost connection (LdapException) ends the audit below.
                         // Pages already processed in the failed scope have stored their results,
                         // but none of that scope's records are added to the counts.
                         continue;
@@ -243,7 +244,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
                 }
 
                 // End timer
-                TimeSpan timespan = new TimeSpan(Stopwatch.GetTimestamp() - startTicks);
+                TimeSpan timespan = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - startTicks) / (double)Stopwatch.Frequency);
                 Log.Logger.Debug($"Analysis completed in {timespan.TotalSeconds}s");
 
             }

@@ -13,6 +13,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         public string FileName { get; set; }
 
         private ConcurrentDictionary<string, AuditResult> _results;
+        private readonly object _addLock = new object();
         public ConcurrentDictionary<string, AuditResult> Results
         {
             get { return _results; }
@@ -35,15 +36,20 @@ namespace Prinetor.Windows.Shared.Workers.Audit
             // Entries are keyed by the user's formatted object GUID, whatever the local variable
             // is called.
             string distinguishedName = auditresult.User.ObjectGuidFormatted;
-            if (_results.ContainsKey(distinguishedName))
+            // The audit adds results from several threads: the check, the store and the Merge run
+            // under one lock so no result for the same user is lost.
+            lock (_addLock)
             {
-                // An existing entry absorbs the new result through Merge, so the stored object is
-                // kept and the incoming one is not stored.
-                _results[distinguishedName].Merge(auditresult);
-            }
-            else
-            {
-                _results[distinguishedName] = auditresult;
+                if (_results.ContainsKey(distinguishedName))
+                {
+                    // An existing entry absorbs the new result through Merge, so the stored object
+                    // is kept and the incoming one is not stored.
+                    _results[distinguishedName].Merge(auditresult);
+                }
+                else
+                {
+                    _results[distinguishedName] = auditresult;
+                }
             }
         }
 

@@ -475,7 +475,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                     Execute<dynamic>(request);
 
                     // This is the time since the upload began, not the time for this batch alone.
-                    var postEndTime = new TimeSpan(Stopwatch.GetTimestamp() - preStartTime);
+                    var postEndTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
                     Log.Logger.Debug($"Sent batch: {i++} in {postEndTime.TotalSeconds}s");
                 }
                 catch (PrinetorWorkerApiException ex)
@@ -491,7 +491,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 }                
             }
 
-            var postTotalTime = new TimeSpan(Stopwatch.GetTimestamp() - preStartTime);
+            var postTotalTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
 
             Log.Logger.Debug($"Upload of audit records completed in {postTotalTime.TotalSeconds}s");
         }
@@ -629,7 +629,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                     Log.Logger.Debug($"Sending profile batch: {i}");
                     Execute<dynamic>(request);
 
-                    var postEndTime = new TimeSpan(Stopwatch.GetTimestamp() - preStartTime);
+                    var postEndTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
                     Log.Logger.Debug($"Sent profile batch: {i} in {postEndTime.TotalSeconds}s");
                     continue;
                 }
@@ -651,7 +651,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 }
             }
 
-            var postTotalTime = new TimeSpan(Stopwatch.GetTimestamp() - preStartTime);
+            var postTotalTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
 
             Log.Logger.Debug($"Upload of profile records completed in {postTotalTime.TotalSeconds}s");
         }
@@ -900,8 +900,10 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 Log.Logger.Debug("Downloading signing key from service.");
                 // This download bypasses RestClient, so it sends none of the proxy setup, auth or
                 // tracking headers that Execute adds.
-                WebClient webClient = new WebClient();
-                return webClient.DownloadString(PublicKeyUrl);
+                using (WebClient webClient = new WebClient())
+                {
+                    return webClient.DownloadString(PublicKeyUrl);
+                }
             }
             catch (Exception)
             {

@@ -44,8 +44,8 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
       HttpContent = response.Content;
       ErrorException = response.ErrorException;
       Headers = new Dictionary<string, string>();
-      // A repeated header name makes Add throw, so duplicate headers abort construction.
-      response.Headers.ToList().ForEach(i => { Headers.Add(i.Name, i.Value.ToString()); });
+      // A repeated header name keeps its last value.
+      response.Headers.ToList().ForEach(i => { Headers[i.Name] = i.Value.ToString(); });
 
       // Only fills RequestId when Data has no entry yet.
       if (Headers.ContainsKey(RequestIdDataKey) && !Data.Contains(RequestIdDataKey))
