@@ -5,7 +5,7 @@
  *
  * A small LDAP server that stands in for an Active Directory domain controller.
  * It was written for this project's tests of the directory worker
- * (002_Prinetor/.../Workers/Audit/AdWorker.cs and the schema reader) from what
+ * (Prinetor/.../Workers/Audit/AdWorker.cs and the schema reader) from what
  * those callers send and expect; it is not derived from any directory
  * product's source. It runs on Node.js 20 with ldapjs 3.0.7.
  *
