@@ -26,8 +26,8 @@ namespace Prinetor.Tests.Queue
             var queue = _broker.NewQueue("send");
             _broker.Channel.QueueDeclare(queue, true, false, false, null);
             var correlationId = Guid.NewGuid().ToString();
-            var message = new AdUpdateNotification { Id = "n-1", State = NotificaitonState.Success, OriginMessageId = "m-1" };
-            message.Updates.Add(new UpdateStatus { Property = "title", Value = "Engineer", State = NotificaitonState.Failure });
+            var message = new AdUpdateNotification { Id = "n-1", State = NotificationState.Success, OriginMessageId = "m-1" };
+            message.Updates.Add(new UpdateStatus { Property = "title", Value = "Engineer", State = NotificationState.Failure });
 
             _client.SendMessage(message, correlationId, queue, "ctx-1", DateTime.UtcNow.AddSeconds(30), replyToQueue: "replies");
 
@@ -57,7 +57,7 @@ namespace Prinetor.Tests.Queue
             _client.ConnectToQueue(QueueClient.NotificationQueueName);
             var correlationId = Guid.NewGuid().ToString();
 
-            _client.SendClientNotification(new Notification { Id = "n-2", State = NotificaitonState.Failure, Message = "bind failed" }, correlationId, "ctx-2");
+            _client.SendClientNotification(new Notification { Id = "n-2", State = NotificationState.Failure, Message = "bind failed" }, correlationId, "ctx-2");
 
             var got = _broker.Get(QueueClient.NotificationQueueName, correlationId);
             Assert.NotNull(got);

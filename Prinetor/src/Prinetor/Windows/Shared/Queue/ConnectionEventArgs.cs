@@ -1,4 +1,5 @@
 using System;
+using RabbitMQ.Client.Framing;
 
 namespace Prinetor.Windows.Shared.Queue
 {
@@ -17,14 +18,8 @@ namespace Prinetor.Windows.Shared.Queue
 
     public int Code { get; set; }
 
-    /// <summary>
-    /// 541 is the AMQP internal-error code.
-    /// </summary>
-    public bool ForceClosed => 541 == Code;
+    public bool ForceClosed => Constants.InternalError == Code;
 
-    /// <summary>
-    /// 200 is the AMQP reply-success code used for a normal close.
-    /// </summary>
-    public bool ClosedGracefully => 200 == Code;
+    public bool ClosedGracefully => Constants.ReplySuccess == Code;
   }
 }

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using RabbitMQ.Client.Exceptions;
+using RabbitMQ.Client.Framing;
 using RabbitMQ.Client.Impl;
 using System;
 using System.Collections.Generic;
@@ -124,20 +125,19 @@ namespace Prinetor.Windows.Shared.Queue
         private void Consumer_Received(object sender, BasicDeliverEventArgs e)
         {
 
-            var body = e.Body;
             var rawMessageType = e.BasicProperties.Type;
-            string body2 = System.Text.Encoding.UTF8.GetString(body);
+            string body = Encoding.UTF8.GetString(e.Body);
 
             MessageType type;
             if (!Enum.TryParse(rawMessageType, true, out type))
             {
                 type = MessageType.Unknown;
             }
-            Log.Logger.Debug($"Received a {type}, Message: {body2}");
+            Log.Logger.Debug($"Received a {type}, Message: {body}");
 
             try
             {
-                MessageBase message = DeserializeMessage(body2, type);
+                MessageBase message = DeserializeMessage(body, type);
                 Log.Logger.Debug($"Message {message.GetType().Name} CorrelationId: {e.BasicProperties?.CorrelationId}, Id: {message.Id}");
 
                 //just checking the message was not redelivered again
@@ -167,11 +167,11 @@ namespace Prinetor.Windows.Shared.Queue
             }
             catch (ArgumentException ex) // invalid messages.
             {
-                Log.Logger.Debug("Skipping message. Reason: " + ex.Message + " Message:" + body2);
+                Log.Logger.Debug("Skipping message. Reason: " + ex.Message + " Message:" + body);
             }
             catch (Exception ex) // other errors
             {
-                Log.Logger.Debug("Unexpected Error. Reason: " + ex.Message + " Message:" + body2);
+                Log.Logger.Debug("Unexpected Error. Reason: " + ex.Message + " Message:" + body);
             }
         }
 
@@ -255,7 +255,7 @@ namespace Prinetor.Windows.Shared.Queue
         {
             try
             {
-                _channel.Close(200, "Goodbye");
+                _channel.Close(Constants.ReplySuccess, "Goodbye");
             }
             catch (Exception ex)
             {
@@ -286,11 +286,11 @@ namespace Prinetor.Windows.Shared.Queue
         }
 
         /// <summary>
-        ///     Helper to return a message of the correct time.
+        ///     Helper to return a message of the correct type.
         /// </summary>
         /// <param name="rawMessage">string of the json message to deserialize</param>
         /// <param name="messageType">MessageType to convert to.</param>
-        /// <returns>Messagebase of correct typs specified</returns>
+        /// <returns>Messagebase of correct type specified</returns>
         private MessageBase DeserializeMessage(string rawMessage, MessageType messageType)
         {
             try
@@ -420,9 +420,9 @@ namespace Prinetor.Windows.Shared.Queue
             return JsonConvert.SerializeObject(message, settings);
         }
 
-        public void SendClientNotification(Notification notificaiton, string correlationId, string contextId)
+        public void SendClientNotification(Notification notification, string correlationId, string contextId)
         {
-            SendMessage(notificaiton, correlationId, NotificationQueueName, contextId);
+            SendMessage(notification, correlationId, NotificationQueueName, contextId);
         }
 
         /// <summary>

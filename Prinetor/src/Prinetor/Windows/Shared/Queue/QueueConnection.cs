@@ -2,6 +2,7 @@ using System;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using RabbitMQ.Client.Exceptions;
+using RabbitMQ.Client.Framing;
 
 namespace Prinetor.Windows.Shared.Queue
 {
@@ -98,7 +99,7 @@ namespace Prinetor.Windows.Shared.Queue
             Log.Logger.Debug("Connection recovered");
             if (ConnectionRecovered != null)
             {
-                ConnectionEventArgs args = new ConnectionEventArgs("Reconnected", 200);
+                ConnectionEventArgs args = new ConnectionEventArgs("Reconnected", Constants.ReplySuccess);
                 ConnectionRecovered(this, args);
             }
         }

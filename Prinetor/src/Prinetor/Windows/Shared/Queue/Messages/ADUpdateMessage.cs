@@ -71,7 +71,7 @@ namespace Prinetor.Windows.Shared.Queue.Messages
     public class UpdateStatus : Update
     {
         [JsonProperty("state")]
-        public NotificaitonState State { get; set; }
+        public NotificationState State { get; set; }
 
         [JsonProperty("message")] 
         public string Message { get; set; }

@@ -31,7 +31,7 @@ namespace Prinetor.Windows.Shared.Queue.Messages
 		Unknown
 	}
 
-    public enum NotificaitonState
+    public enum NotificationState
     {
         Success,
         Failure

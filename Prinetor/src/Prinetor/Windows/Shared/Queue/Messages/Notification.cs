@@ -13,7 +13,7 @@ namespace Prinetor.Windows.Shared.Queue.Messages
         ///     if it is left out the client is responsible for marking it working
         /// </summary> 
         [JsonProperty("state")]
-        public NotificaitonState State { get; set; }
+        public NotificationState State { get; set; }
 
         /// <summary>
         ///     Descriptive message about the state
