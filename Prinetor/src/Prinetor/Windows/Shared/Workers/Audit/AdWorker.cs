@@ -34,7 +34,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         public static readonly string[] BasicUserAttributes = new[] { "displayname", "givenname", "sn", "distinguishedname", "objectguid", "mail", "name", "msRTCSIP-PrimaryUserAddress" };
 
         public enum SearchProperty { Upn, Email, objectGuid, DistinguishedName };
-        public event MessageReceivedEventHandler AuditProgress;
+        public event AuditProgressEventHandler AuditProgress;
 
         private ThreadMessageQueue<BasicThreadMessages> _messageQueue;
 
@@ -181,7 +181,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
                             // Set max parallelism to approx 75% of available cores
                             var parallelOptions = new ParallelOptions
                             {
-                                MaxDegreeOfParallelism = Convert.ToInt32(Math.Ceiling(Environment.ProcessorCount * 0.75 * 1.0))
+                                MaxDegreeOfParallelism = Convert.ToInt32(Math.Ceiling(Environment.ProcessorCount * 0.75))
                             };
 
                             // Wrap in Parallel.Foreach to speed up audit
@@ -349,7 +349,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         /// </summary>
         private AuditResult CheckUser(User user, Audience audience)
         {
-            IList<ValidationError> errors = new List<ValidationError>();
+            IList<ValidationError> errors;
 
             user.ToJson().IsValid(audience.Schema, out errors);
 
@@ -360,9 +360,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
                 auditErrors.Add(new AuditError(validationError, audience));
             }
 
-            var result = new AuditResult(user, auditErrors);
-
-            return result;
+            return new AuditResult(user, auditErrors);
         }
 
         /// <summary>
@@ -674,7 +672,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
 
         public User GetUser(Guid objectGuid, string[] properties, string baseDN, string[] managerProperties)
         {
-            var sre = this.FindUser(SearchProperty.objectGuid, this.ConvertGuidToOctectString(objectGuid.ToByteArray()),
+            var sre = this.FindUser(SearchProperty.objectGuid, this.ConvertGuidToOctetString(objectGuid.ToByteArray()),
                 properties, baseDN);
             if (sre == null)
             {
@@ -706,8 +704,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
 
                 if (managerSre != null)
                 {
-                    User manager = new User(managerSre);
-                    user.Manager = manager;
+                    user.Manager = new User(managerSre);
                 }
             }
 
@@ -719,7 +716,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         /// ToByteArray uses the same byte order the directory stores. A 16-byte GUID gives 48
         /// characters, for example byte 0x0a becomes "\0a".
         /// </summary>
-        private string ConvertGuidToOctectString(byte[] byteGuid)
+        private string ConvertGuidToOctetString(byte[] byteGuid)
         {
             string strGUID = "";
             foreach (byte b in byteGuid)
@@ -869,7 +866,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         private string FindManagerDistinguishedName(Guid managerObjectGuid, string baseDN)
         {
             // No extra properties are needed. FindUser always adds distinguishedName.
-            var sre = FindUser(SearchProperty.objectGuid, ConvertGuidToOctectString(managerObjectGuid.ToByteArray()), new string[0], baseDN);
+            var sre = FindUser(SearchProperty.objectGuid, ConvertGuidToOctetString(managerObjectGuid.ToByteArray()), new string[0], baseDN);
             if (sre == null) throw new AdException("Error updating AD, couldnt find manager");
 
             var dn = sre.DistinguishedName;
@@ -882,7 +879,7 @@ namespace Prinetor.Windows.Shared.Workers.Audit
         {
             try
             {
-                SearchResultEntry sre = this.FindUser(SearchProperty.objectGuid, ConvertGuidToOctectString(objectGuid.ToByteArray()), new string[] { propertyName }, baseDN);
+                SearchResultEntry sre = this.FindUser(SearchProperty.objectGuid, ConvertGuidToOctetString(objectGuid.ToByteArray()), new string[] { propertyName }, baseDN);
                 if (sre == null)
                 {
                     throw new AdException($"User not found {objectGuid.ToString("D")}");
@@ -994,9 +991,9 @@ namespace Prinetor.Windows.Shared.Workers.Audit
                     stream.Position = 0;
 
                     // Change resolution and compress to make sure its a manageble size 
-                    using (var imageMinSize = ImageHelper.ResizeImage(stream, MaxImageSizeInBytes, 93))
+                    using (var resizedImage = ImageHelper.ResizeImage(stream, MaxImageSizeInBytes, 93))
                     {
-                        return imageMinSize.ToArray();
+                        return resizedImage.ToArray();
                     }
                 }                
             }

@@ -33,22 +33,21 @@ namespace Prinetor.Windows.Shared.Workers.Audit
 
         public void AddResult(AuditResult auditresult)
         {
-            // Entries are keyed by the user's formatted object GUID, whatever the local variable
-            // is called.
-            string distinguishedName = auditresult.User.ObjectGuidFormatted;
+            // Entries are keyed by the user's formatted object GUID.
+            string objectGuid = auditresult.User.ObjectGuidFormatted;
             // The audit adds results from several threads: the check, the store and the Merge run
             // under one lock so no result for the same user is lost.
             lock (_addLock)
             {
-                if (_results.ContainsKey(distinguishedName))
+                if (_results.ContainsKey(objectGuid))
                 {
                     // An existing entry absorbs the new result through Merge, so the stored object
                     // is kept and the incoming one is not stored.
-                    _results[distinguishedName].Merge(auditresult);
+                    _results[objectGuid].Merge(auditresult);
                 }
                 else
                 {
-                    _results[distinguishedName] = auditresult;
+                    _results[objectGuid] = auditresult;
                 }
             }
         }
