@@ -130,9 +130,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
         /// </summary>
         public Audit CreateUploadFinalizeAudit(AudienceCollection audiences, IList<AuditResult> results, long totalRecordsAudited, long totalUsers, bool incremental, bool sanitize = false)
         {
-            Audit audit = null;
-
-            audit = CreateAudit(audiences, incremental);
+            Audit audit = CreateAudit(audiences, incremental);
 
             try
             {
@@ -387,9 +385,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 };
                 request.AddHeader("Authorization", "Bearer " + _settingsWorker.Settings.ServiceToken.AccessToken);
 
-                var json = "{}";
-
-                request.AddParameter("application/json", json, ParameterType.RequestBody);
+                request.AddParameter("application/json", "{}", ParameterType.RequestBody);
                 Execute<object>(request);
             }
             catch (PrinetorWorkerApiException)
@@ -409,7 +405,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
         /// </summary>
         private void UploadAuditResultsInternal(Audit audit, IList<AuditResult> results, bool sanitize = false)
         {
-            long preStartTime = Stopwatch.GetTimestamp();
+            long startTimestamp = Stopwatch.GetTimestamp();
             var batches = results.Split(AuditBatchSize);
             audit.uploadedPageCount = batches.Count;
             audit.uploadedRecordCount = results.Count;
@@ -475,8 +471,8 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                     Execute<dynamic>(request);
 
                     // This is the time since the upload began, not the time for this batch alone.
-                    var postEndTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
-                    Log.Logger.Debug($"Sent batch: {i++} in {postEndTime.TotalSeconds}s");
+                    var elapsed = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - startTimestamp) / (double)Stopwatch.Frequency);
+                    Log.Logger.Debug($"Sent batch: {i++} in {elapsed.TotalSeconds}s");
                 }
                 catch (PrinetorWorkerApiException ex)
                 {
@@ -491,9 +487,9 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 }                
             }
 
-            var postTotalTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
+            var totalElapsed = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - startTimestamp) / (double)Stopwatch.Frequency);
 
-            Log.Logger.Debug($"Upload of audit records completed in {postTotalTime.TotalSeconds}s");
+            Log.Logger.Debug($"Upload of audit records completed in {totalElapsed.TotalSeconds}s");
         }
 
         private Audit FinalizeAuditInternal(Audit audit)
@@ -581,7 +577,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
         /// </summary>
         public void UploadProfiles(List<User> userProfiles, Guid batchGuid, List<string> managerPropertiesToInclude)
         {
-            var preStartTime = Stopwatch.GetTimestamp();
+            var startTimestamp = Stopwatch.GetTimestamp();
             var batches = userProfiles.Split(ProfileBatchSize);
             Log.Logger.Debug($"Batched profile upload: {batches.Count}");
             int i = 0;
@@ -629,8 +625,8 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                     Log.Logger.Debug($"Sending profile batch: {i}");
                     Execute<dynamic>(request);
 
-                    var postEndTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
-                    Log.Logger.Debug($"Sent profile batch: {i} in {postEndTime.TotalSeconds}s");
+                    var elapsed = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - startTimestamp) / (double)Stopwatch.Frequency);
+                    Log.Logger.Debug($"Sent profile batch: {i} in {elapsed.TotalSeconds}s");
                     continue;
                 }
                 catch (PrinetorWorkerApiException ex)
@@ -651,9 +647,9 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 }
             }
 
-            var postTotalTime = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - preStartTime) / (double)Stopwatch.Frequency);
+            var totalElapsed = TimeSpan.FromSeconds((Stopwatch.GetTimestamp() - startTimestamp) / (double)Stopwatch.Frequency);
 
-            Log.Logger.Debug($"Upload of profile records completed in {postTotalTime.TotalSeconds}s");
+            Log.Logger.Debug($"Upload of profile records completed in {totalElapsed.TotalSeconds}s");
         }
 
         public T Execute<T>(RestRequest request)
@@ -664,22 +660,22 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
             // requests; the per-call request id is replaced by the server's x-hyper-request-id
             // when the response carries one.
             var requestId = Guid.NewGuid().ToString();
-            var _client = new RestClient();
-            _client.BaseUrl = new Uri(BaseUrl);
+            var client = new RestClient();
+            client.BaseUrl = new Uri(BaseUrl);
 
-            var wpr = WebRequest.DefaultWebProxy;
-            if (wpr != null)
+            var defaultProxy = WebRequest.DefaultWebProxy;
+            if (defaultProxy != null)
             {
                 // A proxy is used only when the default proxy maps the service URL to a different
                 // URI; if GetProxy returns the URL itself, the call goes direct and no credentials
                 // are attached.
-                var testUri = WebRequest.DefaultWebProxy.GetProxy(new Uri(BaseUrl));
-                if (testUri != null && testUri.AbsoluteUri != new Uri(BaseUrl).AbsoluteUri)
+                var proxyUri = defaultProxy.GetProxy(new Uri(BaseUrl));
+                if (proxyUri != null && proxyUri.AbsoluteUri != new Uri(BaseUrl).AbsoluteUri)
                 {
                     // The default proxy is handed the process's Windows credentials before it is
                     // attached to the client.
-                    wpr.Credentials = CredentialCache.DefaultCredentials;
-                    _client.Proxy = wpr;
+                    defaultProxy.Credentials = CredentialCache.DefaultCredentials;
+                    client.Proxy = defaultProxy;
                 }
             }
 
@@ -707,7 +703,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
             // shares one session id while each request gets its own request id.
             request.AddHeader("x-hyper-session-id", _sessionGuid.ToString());
 
-            var response = _client.Execute(request);
+            var response = client.Execute(request);
 
             var apiRequestId = this.GetRequestID(response);
             requestId = String.IsNullOrEmpty(apiRequestId) ? requestId : apiRequestId;
@@ -730,8 +726,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                 // fail then.
                 if (statusCode >= 200 && statusCode < 300)
                 {
-                    var result = JsonConvert.DeserializeObject<T>(response.Content);
-                    return result;
+                    return JsonConvert.DeserializeObject<T>(response.Content);
                 }
 
                 PrinetorError errorResult = null;
@@ -812,16 +807,16 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
                     refreshToken = refreshToken.RawToken
                 });
 
-                var accessToken = Execute<ServiceToken>(request);
+                var serviceToken = Execute<ServiceToken>(request);
 
-                if (!accessToken.IsValid(_settingsWorker.Settings.PublicKey))
+                if (!serviceToken.IsValid(_settingsWorker.Settings.PublicKey))
                 {
                     throw new PrinetorWorkerException("Authentication token failed validation");
                 }
 
                 // Only the access token is replaced; the stored refresh token is kept, and the new
                 // pair must pass the same public-key check as a fresh sign-in.
-                _settingsWorker.Settings.ServiceToken.AccessToken = accessToken.AccessToken;
+                _settingsWorker.Settings.ServiceToken.AccessToken = serviceToken.AccessToken;
                 _settingsWorker.SaveSettings();
             }
             catch (Exception ex)

@@ -26,19 +26,19 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor
 
     public PrinetorWorkerApiException(string message, IRestResponse response) : base(message)
     {
-      PropulateResponse(response);
+      PopulateResponse(response);
     }
 
     public PrinetorWorkerApiException(string message, IRestResponse response, Exception innerException) : base(message, innerException)
     {
-      PropulateResponse(response);
+      PopulateResponse(response);
     }
 
 
     /// <summary>
     /// Throws if response is null; every constructor requires a response.
     /// </summary>
-    private void PropulateResponse(IRestResponse response)
+    private void PopulateResponse(IRestResponse response)
     {
       HttpStatusCode = (int)response.StatusCode;
       HttpContent = response.Content;

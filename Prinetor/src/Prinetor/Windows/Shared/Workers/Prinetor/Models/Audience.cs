@@ -43,7 +43,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor.Models
     /// DistinguishedName are both the raw scope string.
     /// </summary>
     [JsonIgnore]
-    public List<OU> Scopes => this != null ? RawScopes.Select(s => new OU() { DistinguishedName = s, Name = s}).ToList() : null;
+    public List<OU> Scopes => RawScopes.Select(s => new OU() { DistinguishedName = s, Name = s}).ToList();
     #endregion
 
     /// <summary>

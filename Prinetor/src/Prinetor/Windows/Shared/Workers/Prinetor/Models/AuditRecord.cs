@@ -54,7 +54,7 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor.Models
       // Throws if audit, its audiences or Identifiers is null.
       foreach (string audiencesIdentifier in audit.audiences.Identifiers)
       {
-        AuditRecordIdentifier i = new AuditRecordIdentifier()
+        AuditRecordIdentifier identifier = new AuditRecordIdentifier()
         {
           Identifier = audiencesIdentifier,
           Value = null
@@ -64,21 +64,21 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor.Models
         {
           case "manager":
             // Manager is read from a dedicated property rather than the Properties bag.
-            i.Value = result.User.Manager;
+            identifier.Value = result.User.Manager;
             break;
           default:
             // Attributes absent from Properties are still reported, with a null value.
             if (result.User.Properties.ContainsKey(audiencesIdentifier))
             {
-              i.Value = result.User.Properties[audiencesIdentifier];
+              identifier.Value = result.User.Properties[audiencesIdentifier];
             }
 
             break;
         }
         // Skips names already present, so a request for "mail" keeps the value added above.
-        if (identifiers.All(i1 => true && i1.Identifier != audiencesIdentifier))
+        if (identifiers.All(existing => existing.Identifier != audiencesIdentifier))
         {
-          identifiers.Add(i);
+          identifiers.Add(identifier);
         }
       }
 
@@ -92,10 +92,10 @@ namespace Prinetor.Windows.Shared.Workers.Prinetor.Models
           System.Collections.ICollection neededProperties = error.Value as System.Collections.ICollection;
           // A Required error whose Value is not a collection yields no violations.
           if (neededProperties != null)
-            foreach (object i in neededProperties)
+            foreach (object missingProperty in neededProperties)
             {
               AuditViolation v = new AuditViolation(error);
-              v.Path = i.ToString();
+              v.Path = missingProperty.ToString();
               auditViolations.Add(v);
             }
         }
