@@ -61,26 +61,26 @@ namespace Prinetor.Windows.Analyzer.ViewModels
 
         public void Analyze()
         {
-            var pv = new ChangeViewAnalyzeEvent();
+            var analyzeEvent = new ChangeViewAnalyzeEvent();
 
             // The advanced path sends the typed credentials and BaseDN. The automatic path sends
             // no username or password, and always an empty BaseDN.
             if (IsAdvancedShowing)
             {
-                pv.Server = CustomServer;
-                pv.Domain = CustomDomain;
-                pv.Username = CustomUsername;
-                pv.Password = CustomPassword;
-                pv.BaseDN = BaseDN;
+                analyzeEvent.Server = CustomServer;
+                analyzeEvent.Domain = CustomDomain;
+                analyzeEvent.Username = CustomUsername;
+                analyzeEvent.Password = CustomPassword;
+                analyzeEvent.BaseDN = BaseDN;
             }
             else
             {
-                pv.Server = Server;
-                pv.Domain = Domain;
-                pv.BaseDN = string.Empty;
+                analyzeEvent.Server = Server;
+                analyzeEvent.Domain = Domain;
+                analyzeEvent.BaseDN = string.Empty;
             }
 
-            EventAggregator.PublishOnUIThread(pv);
+            EventAggregator.PublishOnUIThread(analyzeEvent);
         }
 
         public string Username
@@ -96,16 +96,16 @@ namespace Prinetor.Windows.Analyzer.ViewModels
         {
             get
             {
-                var dn = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+                var domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
 
-                if (string.IsNullOrEmpty(dn))
+                if (string.IsNullOrEmpty(domainName))
                 {
                     IsDirectoryNotDetected = true;
-                    return dn;
+                    return domainName;
                 }
 
                 IsDirectoryNotDetected = false;
-                return dn;
+                return domainName;
             }
         }
 

@@ -56,7 +56,7 @@ namespace Prinetor.Windows.Analyzer.Workers
                 var defaultProxy = WebRequest.DefaultWebProxy;
                 if (defaultProxy != null)
                 {
-                    var proxyUri = WebRequest.DefaultWebProxy.GetProxy(new Uri(Host));
+                    var proxyUri = defaultProxy.GetProxy(new Uri(Host));
 
                     if (proxyUri != null && proxyUri.AbsoluteUri != new Uri(Host).AbsoluteUri)
                     {
